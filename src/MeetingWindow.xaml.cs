@@ -146,11 +146,23 @@ public partial class MeetingWindow : Window
             return;
         }
 
-        // Cancel the close and click the page's leave control instead; the window then closes only
-        // when the page sends "meeting-close". If the page has no [data-leave-meeting] element,
-        // the optional chaining makes the script a no-op and the window stays open.
+        // Cancel the close and click the page's leave control instead; the window then closes when
+        // the page sends "meeting-close". If the page has no [data-leave-meeting] element (an
+        // error page, or a popup that replaced the meeting page), the window closes at once.
         e.Cancel = true;
-        core.ExecuteScriptAsync("document.querySelector('[data-leave-meeting]')?.click();").FireAndForget();
+        LeaveMeetingAsync(core).FireAndForget();
+    }
+
+    private async Task LeaveMeetingAsync(CoreWebView2 core)
+    {
+        // The script's result comes back as JSON: "true" only when the control was found and clicked.
+        var clicked = await core.ExecuteScriptAsync(
+            "(() => { const leave = document.querySelector('[data-leave-meeting]'); leave?.click(); return leave !== null; })()");
+        if (clicked != "true")
+        {
+            _isClosing = true;
+            Close();
+        }
     }
 }
 
